@@ -814,10 +814,10 @@ namespace Beltaro.Erp.Receptor.Vendas.Infrastructure.Data
                 sqlCommand = new SqlCommand(cmm);
                 sqlCommand.Connection = sqlConnection;
                 sqlCommand.CommandType = CommandType.Text;
-                sqlCommand.Parameters.AddWithValue("@IdCartao", log.IdCartao);
-                sqlCommand.Parameters.AddWithValue("@IdCabecalho", log.IdCabecalho);
-                sqlCommand.Parameters.AddWithValue("@IdControleRelatorio", log.IdControleRelatorio);
-                sqlCommand.Parameters.AddWithValue("@CodFilial", log.CodFilial);
+                sqlCommand.Parameters.AddWithValue("@IdCartao", (object?)log.IdCartao ?? DBNull.Value);
+                sqlCommand.Parameters.AddWithValue("@IdCabecalho", (object?)log.IdCabecalho ?? DBNull.Value);
+                sqlCommand.Parameters.AddWithValue("@IdControleRelatorio", (object?)log.IdControleRelatorio ?? DBNull.Value);
+                sqlCommand.Parameters.AddWithValue("@CodFilial", (object?)log.CodFilial ?? DBNull.Value);
                 sqlCommand.Parameters.AddWithValue("@DataLog", log.DataLog);
                 sqlCommand.Parameters.AddWithValue("@Erro", log.Erro);
                 

@@ -1,0 +1,7 @@
+namespace Beltaro.Erp.Receptor.Vendas.Entity
+{
+    public enum StatusGeracao
+    {
+        CREATED = 1
+    }
+}
