@@ -129,7 +129,10 @@ namespace Beltaro.Erp.Stubs
             {
                 Column column = table.Columns[i];
                 if (column.Identity) row[i] = LastIdentity = table.NextIdentity++;
-                if (column.References != null && row[i] != null && !GetTable(column.References).Rows.Any(r => Equals(r[IndexOf(GetTable(column.References), column.Name)], row[i])))
+                if (column.References == null || row[i] == null) continue;
+                Table referenced = GetTable(column.References);
+                int key = IndexOf(referenced, column.Name);
+                if (!referenced.Rows.Any(r => Equals(r[key], row[i])))
                     throw Error(547, $"The INSERT statement conflicted with the FOREIGN KEY constraint on column '{column.Name}' of table '{table.Name}': {row[i]} is not in '{column.References}'.");
             }
             table.Rows.Add(row);

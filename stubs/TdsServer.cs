@@ -144,18 +144,18 @@ namespace Beltaro.Erp.Stubs
                     break;
                 case 0x0E:
                     int request = r.ReadUInt16();
-                    byte[] descriptor = new byte[] { 8 }.Concat(BitConverter.GetBytes(transactionId)).ToArray();
+                    byte[] Descriptor() => new byte[] { 8 }.Concat(BitConverter.GetBytes(transactionId)).ToArray();
                     if (request == 5)
                     {
                         undo = new List<Action>();
                         transactionId = Interlocked.Increment(ref transactionIds);
-                        EnvChange(w, 8, new byte[] { 8 }.Concat(BitConverter.GetBytes(transactionId)).ToArray(), new byte[] { 0 });
+                        EnvChange(w, 8, Descriptor(), new byte[] { 0 });
                     }
                     else if (request == 7 || request == 8)
                     {
                         if (request == 8) Rollback(undo);
                         undo = null;
-                        EnvChange(w, (byte)(request == 7 ? 9 : 10), new byte[] { 0 }, descriptor);
+                        EnvChange(w, (byte)(request == 7 ? 9 : 10), new byte[] { 0 }, Descriptor());
                     }
                     else throw ErpDatabase.Error(50000, $"Transaction request {request} is not supported.");
                     Done(w, 0xFD, 0, 0, 0);
