@@ -14,27 +14,13 @@ namespace Beltaro.Erp.Receptor.Vendas.Tests
 
         public DataAccessTests(StandIns standIns_) { standIns = standIns_; }
 
-        Task<RelatorioEquals> NewRelatorio(long idGeracao, int paginas = 0)
-        {
-            var relatorio = new RelatorioEquals { IdRelatorio = 1234, DataIni = new DateTime(2024, 5, 1), DataFim = new DateTime(2024, 5, 31), IdGeracao = idGeracao, StatusGeracao = 1 };
-            return paginas == 0 ? standIns.DataAccess().GerarRelatorio(relatorio) : Pages(relatorio, paginas);
-        }
-
-        async Task<RelatorioEquals> Pages(RelatorioEquals relatorio, int paginas)
-        {
-            relatorio = await standIns.DataAccess().GerarRelatorio(relatorio);
-            relatorio.QuantidadePaginas = paginas;
-            await standIns.DataAccess().AlterarStatusRelatorio(relatorio);
-            return relatorio;
-        }
-
         static RetornoEquals Registros(params (long Controle, string Nsr)[] registros) =>
             new RetornoEquals { registros = new RetornoEquals.Registros { registro = registros.Select(r => new RetornoEquals.Registro { ID_CONTROLE_RELATORIO = r.Controle, NSR = r.Nsr, VLBRUTO = "10.50", CLIENTE_NOME = "Cliente" }).ToList() } };
 
         [Fact]
         public async Task GerarRelatorio_creates_the_control_row_and_returns_its_id()
         {
-            var gerado = await NewRelatorio(100001);
+            var gerado = await standIns.NewRelatorio(100001);
 
             var lido = await standIns.DataAccess().VerificarRelatorio(new RelatorioEquals { IdControleRelatorio = gerado.IdControleRelatorio });
 
@@ -45,9 +31,9 @@ namespace Beltaro.Erp.Receptor.Vendas.Tests
         [Fact]
         public async Task VerificarStatusRelatorio_lists_sent_requests_without_pages()
         {
-            await NewRelatorio(100002);
-            await NewRelatorio(100003, paginas: 2);
-            await NewRelatorio(0);
+            await standIns.NewRelatorio(100002);
+            await standIns.NewRelatorio(100003, paginas: 2);
+            await standIns.NewRelatorio(0);
 
             var ids = (await standIns.DataAccess().VerificarStatusRelatorio()).Select(r => r.IdGeracao).ToList();
 
@@ -59,7 +45,7 @@ namespace Beltaro.Erp.Receptor.Vendas.Tests
         [Fact]
         public async Task AlterarStatusRelatorio_and_Erro_write_status_pages_and_obs()
         {
-            var relatorio = await NewRelatorio(100004);
+            var relatorio = await standIns.NewRelatorio(100004);
             relatorio.StatusGeracao = 2;
             relatorio.QuantidadePaginas = 3;
             await standIns.DataAccess().AlterarStatusRelatorio(relatorio);
@@ -77,7 +63,7 @@ namespace Beltaro.Erp.Receptor.Vendas.Tests
         [Fact]
         public async Task VerificarStatusRelatorioDownload_lists_requests_with_pages_until_excluded()
         {
-            await NewRelatorio(100005, paginas: 1);
+            await standIns.NewRelatorio(100005, paginas: 1);
             var antes = (await standIns.DataAccess().VerificarStatusRelatorioDownload()).Select(r => r.IdGeracao).ToList();
 
             await standIns.DataAccess().ExcluirRelatorio(100005);
@@ -90,7 +76,7 @@ namespace Beltaro.Erp.Receptor.Vendas.Tests
         [Fact]
         public async Task GerarRelatorioDownload_stores_all_records_or_none()
         {
-            long controle = (await NewRelatorio(100006)).IdControleRelatorio;
+            long controle = (await standIns.NewRelatorio(100006)).IdControleRelatorio;
 
             await standIns.DataAccess().GerarRelatorioDownload(Registros((controle, "A-1"), (controle, "A-2")));
             await Assert.ThrowsAsync<Exception>(() => standIns.DataAccess().GerarRelatorioDownload(Registros((controle, "B-1"), (987654321, "B-2"))));
@@ -103,7 +89,7 @@ namespace Beltaro.Erp.Receptor.Vendas.Tests
         [Fact]
         public async Task GravarRelatorioDownload_bulk_copies_the_records()
         {
-            long controle = (await NewRelatorio(100007)).IdControleRelatorio;
+            long controle = (await standIns.NewRelatorio(100007)).IdControleRelatorio;
 
             Assert.True(standIns.DataAccess().GravarRelatorioDownload(Registros((controle, "C-1"), (controle, "C-2"))));
 

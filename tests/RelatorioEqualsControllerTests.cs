@@ -21,12 +21,9 @@ namespace Beltaro.Erp.Receptor.Vendas.Tests
             client = standIns.Api.CreateClient();
         }
 
-        async Task<long> NewControle() =>
-            (await standIns.DataAccess().GerarRelatorio(new RelatorioEquals { IdRelatorio = 1234, DataIni = new DateTime(2024, 3, 1), DataFim = new DateTime(2024, 3, 31) })).IdControleRelatorio;
-
         async Task<RelatorioEquals> Solicitar(long[]? estabelecimentos)
         {
-            var response = await client.PostAsJsonAsync("/api/RelatorioEquals", new { idControle = await NewControle(), idRelatorio = 1234, dataIni = "01/03/2024", dataFim = "2024-03-31", filtroEstabelecimentos = estabelecimentos });
+            var response = await client.PostAsJsonAsync("/api/RelatorioEquals", new { idControle = (await standIns.NewRelatorio()).IdControleRelatorio, idRelatorio = 1234, dataIni = "01/03/2024", dataFim = "2024-03-31", filtroEstabelecimentos = estabelecimentos });
             Assert.Equal(HttpStatusCode.OK, response.StatusCode);
             return (await response.Content.ReadFromJsonAsync<RelatorioEquals>())!;
         }
@@ -86,7 +83,7 @@ namespace Beltaro.Erp.Receptor.Vendas.Tests
         [InlineData(-1, "01/03/2024", "31/03/2024", 99L, "Estabelecimento não encontrado: 99")]
         public async Task Post_answers_400_and_logs_each_failure(long idControle, string dataIni, string dataFim, long? estabelecimento, string mensagem)
         {
-            if (idControle < 0) idControle = await NewControle();
+            if (idControle < 0) idControle = (await standIns.NewRelatorio()).IdControleRelatorio;
 
             var response = await client.PostAsJsonAsync("/api/RelatorioEquals", new { idControle, idRelatorio = 1234, dataIni, dataFim, filtroEstabelecimentos = estabelecimento == null ? null : new[] { estabelecimento } });
 

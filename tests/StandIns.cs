@@ -1,6 +1,8 @@
 using System;
 using System.Collections.Generic;
 using System.Data.SqlClient;
+using System.Threading.Tasks;
+using Beltaro.Erp.Receptor.Vendas.Entity;
 using Beltaro.Erp.Receptor.Vendas.Infrastructure.Data;
 using Beltaro.Erp.Stubs;
 using Microsoft.AspNetCore.Builder;
@@ -18,6 +20,18 @@ namespace Beltaro.Erp.Receptor.Vendas.Tests
         public readonly WebApplicationFactory<Program> Api = new WebApplicationFactory<Program>();
 
         public DataAccess DataAccess() => (DataAccess)Api.Services.CreateScope().ServiceProvider.GetRequiredService<IDataAccess>();
+
+        /// <summary>A new control row through GerarRelatorio; with pages, AlterarStatusRelatorio sets them.</summary>
+        public async Task<RelatorioEquals> NewRelatorio(long idGeracao = 0, int paginas = 0)
+        {
+            var relatorio = await DataAccess().GerarRelatorio(new RelatorioEquals { IdRelatorio = 1234, DataIni = new DateTime(2024, 5, 1), DataFim = new DateTime(2024, 5, 31), IdGeracao = idGeracao, StatusGeracao = 1 });
+            if (paginas > 0)
+            {
+                relatorio.QuantidadePaginas = paginas;
+                await DataAccess().AlterarStatusRelatorio(relatorio);
+            }
+            return relatorio;
+        }
 
         /// <summary>Reads rows straight from the database; values go in as @p0, @p1, ...</summary>
         public List<object?[]> Rows(string sql, params object[] values)
