@@ -57,6 +57,10 @@ namespace Beltaro.Erp.Receptor.Vendas.Tests
             var lido = await client.GetFromJsonAsync<RelatorioEquals>("/api/RelatorioEquals/" + relatorio.IdGeracao);
 
             Assert.Equal((relatorio.IdControleRelatorio, relatorio.Obs, false), (lido!.IdControleRelatorio, lido.Obs, lido.IdGeracaoExcluido));
+
+            var semObs = await standIns.NewRelatorio(100008);
+            var lidoSemObs = await client.GetFromJsonAsync<RelatorioEquals>("/api/RelatorioEquals/100008");
+            Assert.Equal((semObs.IdControleRelatorio, (string?)null), (lidoSemObs!.IdControleRelatorio, lidoSemObs.Obs));
         }
 
         [Fact]

@@ -132,15 +132,15 @@ namespace Beltaro.Erp.Receptor.Vendas.Api.Controllers
         {
             try
             {
-                HttpClient _objHttpClient = new HttpClient();
+                using HttpClient _objHttpClient = new HttpClient();
                 // A page size this large is meant to bring every establishment back in a single
                 // call instead of paging.
                 int pageSize = 99999;
 
                 _objHttpClient.DefaultRequestHeaders.Authorization = new AuthenticationHeaderValue("Basic", objConfiguration.GetSection("AppSettings:TokenSolicitarRelatorioNovo").Value);
-                // The HTTP status is not checked; an error body is deserialized like a normal
-                // reply and may produce a null or partially filled object.
                 HttpResponseMessage response = await _objHttpClient.GetAsync(objConfiguration.GetSection("AppSettings:EndPointGetEstabelecimentos").Value + "?pageSize=" + pageSize);
+                // An error status throws and is logged below instead of being returned as a result.
+                response.EnsureSuccessStatusCode();
                 string _strEstabelecimentosEqualsResponse = await response.Content.ReadAsStringAsync();
                 RetornoEqualsEstabelecimentos _objEstabelecimentos = JsonConvert.DeserializeObject<RetornoEqualsEstabelecimentos>(_strEstabelecimentosEqualsResponse);
 

@@ -258,9 +258,8 @@ namespace Beltaro.Erp.Receptor.Vendas.Infrastructure.Data
                     objRelatorioEquals.DescStatusGeracao = IProccessState.ToString();
                     objRelatorioEquals.QuantidadePaginas = Convert.ToInt32(sqlDataReader["QUANTIDADE_PAGINAS"]);
                     objRelatorioEquals.IdGeracaoExcluido = Convert.ToBoolean(sqlDataReader["ID_GERACAO_EXCLUIDO"]);
-                    // The direct cast requires OBS to be a non-null string. A NULL column is
-                    // DBNull and fails the cast.
-                    objRelatorioEquals.Obs = (String)sqlDataReader["OBS"];
+                    // A NULL OBS is DBNull and becomes null.
+                    objRelatorioEquals.Obs = sqlDataReader["OBS"] as String;
                 }
 
                 return objRelatorioEquals;
@@ -590,9 +589,9 @@ namespace Beltaro.Erp.Receptor.Vendas.Infrastructure.Data
             catch (Exception ex)
             {
                 _ret = false;
-                // Undoes every row inserted so far. If Open or BeginTransaction failed, the
-                // transaction is still null at this point.
-                sqlTransaction.Rollback();
+                // Undoes every row inserted so far. If Open or BeginTransaction failed, there is
+                // no transaction to roll back.
+                sqlTransaction?.Rollback();
                 throw new Exception(ex.Message);
             }
             finally
@@ -775,9 +774,8 @@ namespace Beltaro.Erp.Receptor.Vendas.Infrastructure.Data
                 sqlCommand = new SqlCommand(cmm);
                 sqlCommand.Connection = sqlConnection;
                 sqlCommand.CommandType = CommandType.Text;
-                // AddWithValue with a null Obs sends no value, so the statement fails for a
-                // missing parameter instead of writing NULL.
-                sqlCommand.Parameters.AddWithValue("@Obs", relatorioEquals_.Obs);
+                // A null Obs is sent as DBNull so the statement writes NULL.
+                sqlCommand.Parameters.AddWithValue("@Obs", (object?)relatorioEquals_.Obs ?? DBNull.Value);
                 sqlCommand.Parameters.AddWithValue("@IdControleRelatorio", relatorioEquals_.IdControleRelatorio);
                 await sqlCommand.ExecuteNonQueryAsync();
 
