@@ -20,7 +20,7 @@ namespace Beltaro.Erp.Receptor.Vendas.Infrastructure.Data
         /// Name of the active provider. It selects which "&lt;provider&gt;_DATABASE" entry under
         /// ConectionStrings is used.
         /// </summary>
-        string currentConection;
+        string currentProvider;
         string stringConnection;
 
         SqlConnection? sqlConnection;
@@ -33,10 +33,10 @@ namespace Beltaro.Erp.Receptor.Vendas.Infrastructure.Data
         {
             // Reads AppSettings:CURRENT_PROVIDER. For example, "SQL" would make the next line read
             // ConectionStrings:SQL_DATABASE.
-            currentConection = configuration_.GetSection("AppSettings:CURRENT_PROVIDER").Value;
+            currentProvider = configuration_.GetSection("AppSettings:CURRENT_PROVIDER").Value;
             // The configured connection string is stored encrypted and is decrypted once here.
             // Every method reuses this value.
-            stringConnection = Util.DecryptString(configuration_.GetSection("ConectionStrings:" + currentConection + "_DATABASE").Value);
+            stringConnection = Util.DecryptString(configuration_.GetSection("ConectionStrings:" + currentProvider + "_DATABASE").Value);
         }
 
         public async Task<RelatorioEquals> VerificarRelatorio(RelatorioEquals relatorioEquals_)
@@ -60,23 +60,22 @@ namespace Beltaro.Erp.Receptor.Vendas.Infrastructure.Data
                     objRelatorioEquals = new RelatorioEquals();
                     // Only the first row is read. Any further rows from the procedure are ignored.
                     sqlDataReader.Read();
-                    // A NULL ID_GERACAO becomes 0, so a request that has not been sent for
-                    // generation yet reads as IdGeracao 0 instead of throwing on the conversion.
-                    long longProcesStatus = sqlDataReader["ID_GERACAO"].GetType().Name.Equals("DBNull") ? 0L : Convert.ToInt64(sqlDataReader["ID_GERACAO"]);
-                    StatusGeracao IProccessState;
+                    StatusGeracao statusGeracao;
                     // A stored status of "0" is read as "1" before parsing, so both values give
                     // the same StatusGeracao. If TryParse fails, the enum keeps its default value.
                     // A numeric string that is not a defined member still parses, and ToString
                     // then yields just the number.
-                    Enum.TryParse(Convert.ToString(sqlDataReader["STATUS_GERACAO"]).Equals("0") ? "1" : Convert.ToString(sqlDataReader["STATUS_GERACAO"]), out IProccessState);
+                    Enum.TryParse(Convert.ToString(sqlDataReader["STATUS_GERACAO"]).Equals("0") ? "1" : Convert.ToString(sqlDataReader["STATUS_GERACAO"]), out statusGeracao);
 
                     objRelatorioEquals.IdControleRelatorio = Convert.ToInt64(sqlDataReader["ID_CONTROLE_RELATORIO"]);
                     objRelatorioEquals.IdRelatorio = Convert.ToInt64(sqlDataReader["ID_RELATORIO"]);
                     objRelatorioEquals.DataIni = Convert.ToDateTime(sqlDataReader["DATA_INI"]);
                     objRelatorioEquals.DataFim = Convert.ToDateTime(sqlDataReader["DATA_FIM"]);
-                    objRelatorioEquals.IdGeracao = longProcesStatus;
-                    objRelatorioEquals.StatusGeracao = (short)IProccessState;
-                    objRelatorioEquals.DescStatusGeracao = IProccessState.ToString();
+                    // A NULL ID_GERACAO becomes 0, so a request that has not been sent for
+                    // generation yet reads as IdGeracao 0 instead of throwing on the conversion.
+                    objRelatorioEquals.IdGeracao = sqlDataReader["ID_GERACAO"].GetType().Name.Equals("DBNull") ? 0L : Convert.ToInt64(sqlDataReader["ID_GERACAO"]);
+                    objRelatorioEquals.StatusGeracao = (short)statusGeracao;
+                    objRelatorioEquals.DescStatusGeracao = statusGeracao.ToString();
                     objRelatorioEquals.QuantidadePaginas = Convert.ToInt32(sqlDataReader["QUANTIDADE_PAGINAS"]);
                     objRelatorioEquals.IdGeracaoExcluido = Convert.ToBoolean(sqlDataReader["ID_GERACAO_EXCLUIDO"]);
 
@@ -242,10 +241,10 @@ namespace Beltaro.Erp.Receptor.Vendas.Infrastructure.Data
                 {
                     objRelatorioEquals = new RelatorioEquals();
                     sqlDataReader.Read();
-                    StatusGeracao IProccessState;
+                    StatusGeracao statusGeracao;
                     // There is no "0" to "1" remapping here, unlike VerificarRelatorio, so a
                     // stored 0 parses to the enum member whose value is 0, if one exists.
-                    Enum.TryParse(Convert.ToString(sqlDataReader["STATUS_GERACAO"]), out IProccessState);
+                    Enum.TryParse(Convert.ToString(sqlDataReader["STATUS_GERACAO"]), out statusGeracao);
 
                     objRelatorioEquals.IdControleRelatorio = Convert.ToInt64(sqlDataReader["ID_CONTROLE_RELATORIO"]);
                     objRelatorioEquals.IdRelatorio = Convert.ToInt64(sqlDataReader["ID_RELATORIO"]);
@@ -254,8 +253,8 @@ namespace Beltaro.Erp.Receptor.Vendas.Infrastructure.Data
                     // Unlike VerificarRelatorio, a NULL ID_GERACAO throws here instead of becoming
                     // 0.
                     objRelatorioEquals.IdGeracao = Convert.ToInt64(sqlDataReader["ID_GERACAO"]);
-                    objRelatorioEquals.StatusGeracao = (short)IProccessState;
-                    objRelatorioEquals.DescStatusGeracao = IProccessState.ToString();
+                    objRelatorioEquals.StatusGeracao = (short)statusGeracao;
+                    objRelatorioEquals.DescStatusGeracao = statusGeracao.ToString();
                     objRelatorioEquals.QuantidadePaginas = Convert.ToInt32(sqlDataReader["QUANTIDADE_PAGINAS"]);
                     objRelatorioEquals.IdGeracaoExcluido = Convert.ToBoolean(sqlDataReader["ID_GERACAO_EXCLUIDO"]);
                     // A NULL OBS is DBNull and becomes null.
@@ -300,17 +299,17 @@ namespace Beltaro.Erp.Receptor.Vendas.Infrastructure.Data
                     while (sqlDataReader.Read())
                     {
                         objRelatorioEquals = new RelatorioEquals();
-                        StatusGeracao IProccessState;
+                        StatusGeracao statusGeracao;
                         // The status is parsed as it is stored, without remapping "0".
-                        Enum.TryParse(Convert.ToString(sqlDataReader["STATUS_GERACAO"]), out IProccessState);
+                        Enum.TryParse(Convert.ToString(sqlDataReader["STATUS_GERACAO"]), out statusGeracao);
 
                         objRelatorioEquals.IdControleRelatorio = Convert.ToInt64(sqlDataReader["ID_CONTROLE_RELATORIO"]);
                         objRelatorioEquals.IdRelatorio = Convert.ToInt64(sqlDataReader["ID_RELATORIO"]);
                         objRelatorioEquals.DataIni = Convert.ToDateTime(sqlDataReader["DATA_INI"]);
                         objRelatorioEquals.DataFim = Convert.ToDateTime(sqlDataReader["DATA_FIM"]);
                         objRelatorioEquals.IdGeracao = Convert.ToInt64(sqlDataReader["ID_GERACAO"]);
-                        objRelatorioEquals.StatusGeracao = (short)IProccessState;
-                        objRelatorioEquals.DescStatusGeracao = IProccessState.ToString();
+                        objRelatorioEquals.StatusGeracao = (short)statusGeracao;
+                        objRelatorioEquals.DescStatusGeracao = statusGeracao.ToString();
                         objRelatorioEquals.QuantidadePaginas = Convert.ToInt32(sqlDataReader["QUANTIDADE_PAGINAS"]);
                         objRelatorioEquals.IdGeracaoExcluido = Convert.ToBoolean(sqlDataReader["ID_GERACAO_EXCLUIDO"]);
 
@@ -432,16 +431,16 @@ namespace Beltaro.Erp.Receptor.Vendas.Infrastructure.Data
                     while (sqlDataReader.Read())
                     {
                         objRelatorioEquals = new RelatorioEquals();
-                        StatusGeracao IProccessState;
-                        Enum.TryParse(Convert.ToString(sqlDataReader["STATUS_GERACAO"]), out IProccessState);
+                        StatusGeracao statusGeracao;
+                        Enum.TryParse(Convert.ToString(sqlDataReader["STATUS_GERACAO"]), out statusGeracao);
 
                         objRelatorioEquals.IdControleRelatorio = Convert.ToInt64(sqlDataReader["ID_CONTROLE_RELATORIO"]);
                         objRelatorioEquals.IdRelatorio = Convert.ToInt64(sqlDataReader["ID_RELATORIO"]);
                         objRelatorioEquals.DataIni = Convert.ToDateTime(sqlDataReader["DATA_INI"]);
                         objRelatorioEquals.DataFim = Convert.ToDateTime(sqlDataReader["DATA_FIM"]);
                         objRelatorioEquals.IdGeracao = Convert.ToInt64(sqlDataReader["ID_GERACAO"]);
-                        objRelatorioEquals.StatusGeracao = (short)IProccessState;
-                        objRelatorioEquals.DescStatusGeracao = IProccessState.ToString();
+                        objRelatorioEquals.StatusGeracao = (short)statusGeracao;
+                        objRelatorioEquals.DescStatusGeracao = statusGeracao.ToString();
                         objRelatorioEquals.QuantidadePaginas = Convert.ToInt32(sqlDataReader["QUANTIDADE_PAGINAS"]);
                         objRelatorioEquals.IdGeracaoExcluido = Convert.ToBoolean(sqlDataReader["ID_GERACAO_EXCLUIDO"]);
 
@@ -758,7 +757,7 @@ namespace Beltaro.Erp.Receptor.Vendas.Infrastructure.Data
         /// </summary>
         public async Task<bool> AlterarObsRelatorio(RelatorioEquals relatorioEquals_)
         {
-            string cmm = "" +
+            string cmm =
                 @"  UPDATE 
                                     CTB_CONTROLE_RELATORIO_EQUALS
                                 SET 
