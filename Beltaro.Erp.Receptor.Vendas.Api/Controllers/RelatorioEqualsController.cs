@@ -41,7 +41,7 @@ namespace Beltaro.Erp.Receptor.Vendas.Api.Controllers
         [HttpPost()]
         public async Task<IActionResult> Post(RelatorioEqualsFilter relatorioEqualsFilter_)
         {
-            var responseModel = new { id = (long)0 };
+            var responseModel = new { id = 0L };
 
             try
             {
@@ -87,14 +87,14 @@ namespace Beltaro.Erp.Receptor.Vendas.Api.Controllers
 
                 // Only the numeric id is read from the provider reply; a reply without an id
                 // leaves it at 0, and that 0 is still recorded as the generation id below.
-                var obj = JsonConvert.DeserializeAnonymousType(_strRelatorioEqualsResponse, responseModel);
+                var _objRelatorioEqualsResponse = JsonConvert.DeserializeAnonymousType(_strRelatorioEqualsResponse, responseModel);
 
                 // Strips the serializer's leading "[" and cuts at the first "]", so an array like
                 // [12,34] is stored as "12,34". When the filter is null, jsonArray is "null", no
                 // "]" is found and an empty string is stored.
                 string s = jsonArray.Substring(1);
                 int idx = s.IndexOf("]");
-                string newString = idx >= 0 ? s.Substring(0, idx) : "";
+                string idGrupoEquals = idx >= 0 ? s.Substring(0, idx) : "";
 
                 // A fresh entity is built after the provider call so the saved row carries the
                 // generation id and the CREATED status.
@@ -103,12 +103,12 @@ namespace Beltaro.Erp.Receptor.Vendas.Api.Controllers
                 _objRelatorioEquals.IdRelatorio = relatorioEqualsFilter_.IdRelatorio;
                 _objRelatorioEquals.DataIni = ini;
                 _objRelatorioEquals.DataFim = fim;
-                _objRelatorioEquals.IdGeracao = obj.id;
-                _objRelatorioEquals.IdGrupoEquals = newString;
+                _objRelatorioEquals.IdGeracao = _objRelatorioEqualsResponse.id;
+                _objRelatorioEquals.IdGrupoEquals = idGrupoEquals;
                 _objRelatorioEquals.StatusGeracao = Convert.ToInt16(StatusGeracao.CREATED);
                 _objRelatorioEquals.DescStatusGeracao = StatusGeracao.CREATED.ToString();
                 _objRelatorioEquals.IdGeracaoExcluido = false;
-                _objRelatorioEquals.Obs = "Status 201, relatório incluído com sucesso na base da Equals. Id gerado: " + obj.id;
+                _objRelatorioEquals.Obs = "Status 201, relatório incluído com sucesso na base da Equals. Id gerado: " + _objRelatorioEqualsResponse.id;
 
                 // Both updates run only after the provider accepted the request; an exception
                 // before this point leaves the stored request unchanged.
